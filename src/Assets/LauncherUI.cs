@@ -73,6 +73,8 @@ public class LauncherUI : MonoBehaviour
 
     private const string FIREBASE_DB = "https://launcher-db.example/";
 
+    public string _databaseURL = FIREBASE_DB;
+
     private System.Security.Cryptography.SHA1 _Sha1 = System.Security.Cryptography.SHA1.Create();
     private WarhallData cachedFireBaseData;
     private GameData _latestGameData;
@@ -100,6 +102,8 @@ public class LauncherUI : MonoBehaviour
 
     private async void Awake()
     {
+        Warhall_URL = _databaseURL + WARHALL + "/" + VERSION;
+        WARHALL_URL_DEFAULT = _databaseURL + WARHALL + "/DEFAULT";
         try
         {
             using (UnityWebRequest uwr = UnityWebRequest.Get(Warhall_URL + ".json"))
