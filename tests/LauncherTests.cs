@@ -68,6 +68,67 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void J2_UpdateDownloadsMissingAndChangedFiles_ThenASecondStartShowsPlayAtOnce()
+    {
+        var scene = Start();
+        Directory.CreateDirectory(scene.gameRoot + "/Warhall_Data");
+        File.WriteAllText(scene.gameRoot + "/Warhall.exe", "an older build");
+        File.Copy(Served("Windows/game/Warhall_Data/level0.txt"), scene.gameRoot + "/Warhall_Data/level0.txt");
+        var unchanged = new DateTime(2020, 1, 1);
+        File.SetLastWriteTime(scene.gameRoot + "/Warhall_Data/level0.txt", unchanged);
+        RunUntil(() => Shown(scene.launcher._play));
+        Assert.Equal(File.ReadAllText(Served("Windows/game/Warhall.exe")), File.ReadAllText(scene.gameRoot + "/Warhall.exe"));
+        Assert.Equal(unchanged, File.GetLastWriteTime(scene.gameRoot + "/Warhall_Data/level0.txt"));
+        Assert.Equal(0.5f, scene.launcher._totalProgressBar.value);
+        Assert.Contains("1.01", File.ReadAllText(scene.gameRoot + "/Warhall_Data/version.json"));
+
+        scene = Start();
+        RunUntil(() => Shown(scene.launcher._play));
+        Assert.Equal(0f, scene.launcher._totalProgressBar.value);
+    }
+
+    [Fact]
+    public void UpdateCheck_StopsUnderMaintenance_AndWhenTheServerIsUnreachable()
+    {
+        File.WriteAllText(Served("WARHALLLAUNCHER/106/version.json"), "{\"Version\":\"U\"}");
+        var scene = Start();
+        RunUntil(() => scene.launcher._feedbackText.text == "Under maintenance. We will be back soon.");
+        Assert.False(Directory.Exists(scene.gameRoot + "/Warhall_Data"));
+
+        File.WriteAllText(Served("WARHALLLAUNCHER/106/version.json"), "{\"Version\":\"1.01\"}");
+        File.WriteAllText(Served("WARHALLLAUNCHER/106.json"), File.ReadAllText(Served("WARHALLLAUNCHER/106.json")).Replace("\"DatURL\": \"http://127.0.0.1:8106", "\"DatURL\": \"http://127.0.0.1:1"));
+        scene = Start();
+        RunUntil(() => scene.launcher._feedbackText.text == "Server unreachable");
+        Assert.False(Shown(scene.launcher._play));
+    }
+
+    [Fact]
+    public void J3_AWrongFileShowsRetry_AndRetryAfterTheServerIsMendedShowsPlay()
+    {
+        var good = File.ReadAllText(Served("Windows/game/Warhall.exe"));
+        File.WriteAllText(Served("Windows/game/Warhall.exe"), "a broken upload");
+        var scene = Start();
+        RunUntil(() => Shown(scene.launcher._retry));
+        Assert.False(Shown(scene.launcher._play));
+
+        File.WriteAllText(Served("Windows/game/Warhall.exe"), good);
+        scene.Click("retry");
+        RunUntil(() => Shown(scene.launcher._play));
+        Assert.Equal(good, File.ReadAllText(scene.gameRoot + "/Warhall.exe"));
+    }
+
+    [Fact]
+    public void Download_ClearsAFolderWhereAFileGoes_AndAFileWhereAFolderGoes()
+    {
+        var scene = Start();
+        Directory.CreateDirectory(scene.gameRoot + "/Warhall.exe");
+        File.WriteAllText(scene.gameRoot + "/Warhall_Data", "in the way");
+        RunUntil(() => Shown(scene.launcher._play));
+        Assert.Equal(File.ReadAllText(Served("Windows/game/Warhall.exe")), File.ReadAllText(scene.gameRoot + "/Warhall.exe"));
+        Assert.True(File.Exists(scene.gameRoot + "/Warhall_Data/level0.txt"));
+    }
+
+    [Fact]
     public void J9_SliderValueShownAsPercent()
     {
         PlayerLoop.Reset();
