@@ -129,6 +129,51 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void J4_PlayStartsTheInstalledGameAndQuits_OnAMacPlayer()
+    {
+        var scene = Start(mac: true);
+        var game = scene.gameRoot + "/Warhall.app/Contents/MacOS/Warhall";
+        RunUntil(() => Shown(scene.launcher._play) && File.GetUnixFileMode(game).HasFlag(UnixFileMode.UserExecute));
+        scene.Click("play");
+        Assert.Equal("Starting...", scene.launcher._feedbackText.text);
+        Assert.True(PlayerLoop.quitting);
+        RunUntil(() => File.Exists(_folder + "/player/Library/Logs/Lorsalix/Warhall/Player.log"));
+    }
+
+    [Fact]
+    public void J5_CleanInstallClearsSavedDataAndCache_AndDownloadsEveryFileAgain()
+    {
+        var scene = Start();
+        RunUntil(() => Shown(scene.launcher._play));
+        var saved = Application.persistentDataPath + "/../Warhall";
+        var cache = Application.persistentDataPath + "/../../Unity/Lorsalix_Warhall";
+        Directory.CreateDirectory(saved + "/Screenshots");
+        File.WriteAllText(saved + "/gamesave.save", "level 3");
+        File.WriteAllText(saved + "/settings.ini", "");
+        Directory.CreateDirectory(cache + "/Shaders");
+        var installed = new DateTime(2020, 1, 1);
+        File.SetLastWriteTime(scene.gameRoot + "/Warhall.exe", installed);
+        scene.Click("clean");
+        RunUntil(() => Shown(scene.launcher._play));
+        Assert.Equal(new[] { "cleaninstall.conf", "gamesave.save" }, Directory.GetFileSystemEntries(saved).Select(Path.GetFileName).Order());
+        Assert.Empty(Directory.GetFileSystemEntries(cache));
+        Assert.NotEqual(installed, File.GetLastWriteTime(scene.gameRoot + "/Warhall.exe"));
+    }
+
+    [Fact]
+    public void CleanInstall_WithoutSavedData_LogsItAndReinstalls_AndClearsTheMacCache()
+    {
+        var scene = Start(mac: true);
+        RunUntil(() => Shown(scene.launcher._play));
+        var cache = _folder + "/player/Library/Caches/com.Lorsalix.Warhall";
+        File.WriteAllText(Directory.CreateDirectory(cache).FullName + "/shaders.bin", "");
+        scene.Click("clean");
+        RunUntil(() => Shown(scene.launcher._play));
+        Assert.Contains("Error deleting " + Application.persistentDataPath + "/../Warhall", File.ReadAllText(Application.consoleLogPath));
+        Assert.Empty(Directory.GetFileSystemEntries(cache));
+    }
+
+    [Fact]
     public void J9_SliderValueShownAsPercent()
     {
         PlayerLoop.Reset();
