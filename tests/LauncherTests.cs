@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.Video;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -43,6 +44,13 @@ public class LauncherTests : IDisposable
             Assert.True(DateTime.UtcNow < end, "timed out");
             PlayerLoop.Frame();
         }
+    }
+
+    private string Uploaded(string pattern)
+    {
+        string text = null;
+        RunUntil(() => Directory.Exists(Served("uploads")) && (text = Directory.GetFiles(Served("uploads"), pattern).Select(File.ReadAllText).FirstOrDefault()) is { Length: > 0 });
+        return text;
     }
 
     private static bool Shown(Component component) => component.gameObject.activeSelf;
@@ -171,6 +179,53 @@ public class LauncherTests : IDisposable
         RunUntil(() => Shown(scene.launcher._play));
         Assert.Contains("Error deleting " + Application.persistentDataPath + "/../Warhall", File.ReadAllText(Application.consoleLogPath));
         Assert.Empty(Directory.GetFileSystemEntries(cache));
+    }
+
+    [Fact]
+    public void J6_TheAnnouncementImageFitsItsPanel_AndALinkShowsSeeMore()
+    {
+        var launcher = Start().launcher;
+        RunUntil(() => launcher._seeMoreButton.activeSelf);
+        Assert.True(Shown(launcher._announcementImage));
+        Assert.Equal(400, launcher._announcementImage.sprite.texture.width);
+        Assert.Equal(new Vector2(600, 300), launcher._announcementImage.transform.parent.GetComponent<RectTransform>().sizeDelta);
+    }
+
+    [Fact]
+    public void Announcement_WithoutTheImageShowsTheVideo_AndWithoutALinkNoSeeMore()
+    {
+        File.Delete(Served("media/announcement.png"));
+        File.WriteAllText(Served("WARHALLLAUNCHER/106.json"), File.ReadAllText(Served("WARHALLLAUNCHER/106.json")).Replace("https://warhall.example/news", ""));
+        var launcher = Start().launcher;
+        RunUntil(() => launcher._announcmentVideo.activeSelf);
+        Assert.Equal("http://127.0.0.1:8106/media/announcement.mp4", launcher._announcmentVideo.GetComponent<VideoPlayer>().url);
+        Assert.Equal(new Vector2(600, 337), launcher._announcementImage.transform.parent.GetComponent<RectTransform>().sizeDelta);
+        Assert.False(launcher._seeMoreButton.activeSelf);
+    }
+
+    [Fact]
+    public void J7_SeeMoreOpensTheLink()
+    {
+        var scene = Start();
+        RunUntil(() => scene.launcher._seeMoreButton.activeSelf);
+        scene.Click("more");
+        Assert.Contains("OpenURL: https://warhall.example/news", File.ReadAllText(Application.consoleLogPath));
+    }
+
+    [Fact]
+    public void J8_TheBugReportUploadsTextPlatformAndLogs_SkippingAMissingGameLog()
+    {
+        var scene = Start();
+        RunUntil(() => Shown(scene.launcher._play));
+        scene.Click("report The map does not load");
+        var report = Uploaded("*_LAUNCHER.txt");
+        Assert.StartsWith("The map does not load" + Environment.NewLine + Environment.NewLine + "WindowsPlayer", report);
+        Assert.Contains("Could not get filestream for Player.log", report);
+        Assert.Empty(Directory.GetFiles(Served("uploads"), "*_WH.txt"));
+
+        File.WriteAllText(Directory.CreateDirectory(_folder + "/player/AppData/LocalLow/Lorsalix/Warhall").FullName + "/Player.log", "the game's log");
+        scene.Click("report Again");
+        Assert.EndsWith("WindowsPlayerthe game's log", Uploaded("*_WH.txt"));
     }
 
     [Fact]

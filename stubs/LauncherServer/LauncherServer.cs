@@ -23,8 +23,9 @@ public static class LauncherServer
             var uploads = Directory.CreateDirectory(Path.Combine(folder, "uploads")).FullName;
             foreach (var file in (await request.ReadFormAsync()).Files)
             {
-                using var saved = File.Create(Path.Combine(uploads, Path.GetFileName(file.FileName)));
-                await file.CopyToAsync(saved);
+                using var content = new MemoryStream();
+                await file.CopyToAsync(content);
+                File.WriteAllBytes(Path.Combine(uploads, Path.GetFileName(file.FileName)), content.ToArray());
             }
         });
         app.Urls.Add("http://127.0.0.1:" + port);
