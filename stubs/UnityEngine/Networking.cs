@@ -1,6 +1,5 @@
 // Engine stand-in: UnityWebRequest, its handlers and WWW, doing real HTTP with System.Net.Http.
 // A request runs on the thread pool and ends on the player loop's thread, where isDone turns true.
-using System.Net.Http;
 
 namespace UnityEngine.Networking
 {
