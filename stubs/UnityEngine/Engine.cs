@@ -108,7 +108,7 @@ namespace UnityEngine
 
         internal void Step()
         {
-            try { done = done || !_routine.MoveNext(); }
+            try { done = !_routine.MoveNext(); }
             catch (Exception e) { done = true; Debug.LogError(e); }
         }
     }
@@ -167,7 +167,6 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            SynchronizationContext.SetSynchronizationContext(_context);
             while (_posted.TryDequeue(out var action)) Guard(action);
             foreach (var behaviour in objects.ToList().Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>().ToList()))
             {
@@ -185,14 +184,14 @@ namespace UnityEngine
         internal static void Call(MonoBehaviour behaviour, string message)
         {
             var method = behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (method == null) return;
-            SynchronizationContext.SetSynchronizationContext(_context);
-            Guard(() => method.Invoke(behaviour, null));
+            if (method != null) Guard(() => method.Invoke(behaviour, null));
         }
 
-        // As in the engine, an exception in script code is logged and the loop goes on.
+        // Script code runs with the loop's context, so that its awaits resume here. As in the engine, an exception
+        // in script code is logged and the loop goes on.
         private static void Guard(Action action)
         {
+            SynchronizationContext.SetSynchronizationContext(_context);
             try { action(); }
             catch (Exception e) { Debug.LogError(e is TargetInvocationException ? e.InnerException : e); }
         }
@@ -253,17 +252,18 @@ namespace UnityEngine
     {
         public int width;
         public int height;
+        protected Texture(int width, int height) { this.width = width; this.height = height; }
     }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) : base(width, height) { }
     }
 
     public class RenderTexture : Texture
     {
         public readonly int depth;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) : base(width, height) { this.depth = depth; }
     }
 
     public class Sprite

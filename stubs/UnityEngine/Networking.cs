@@ -62,7 +62,8 @@ namespace UnityEngine.Networking
         public int timeout;
         public bool chunkedTransfer;
         public bool disposeDownloadHandlerOnDispose = true;
-        public bool isDone { get; private set; }
+        private UnityWebRequestAsyncOperation _operation;
+        public bool isDone => _operation?.isDone == true;
         public Result result { get; private set; }
         public string error { get; private set; }
         public float downloadProgress { get; private set; }
@@ -82,13 +83,9 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var operation = new UnityWebRequestAsyncOperation();
-            Task.Run(Run).ContinueWith(_ => PlayerLoop.Post(() =>
-            {
-                isDone = true;
-                operation.Complete();
-            }));
-            return operation;
+            _operation = new UnityWebRequestAsyncOperation();
+            Task.Run(Run).ContinueWith(_ => PlayerLoop.Post(_operation.Complete));
+            return _operation;
         }
 
         private async Task Run()
