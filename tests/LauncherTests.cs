@@ -76,6 +76,18 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void StartUp_ShowsServerUnreachable_WhenTheDatabaseIsOffline_OrItsConfigIsUnreadable()
+    {
+        var scene = new Scene(Path.Combine(_folder, "player"), false, "http://127.0.0.1:1/");
+        RunUntil(() => scene.launcher._feedbackText.text == "Server unreachable");
+        Assert.Contains("Error While Sending: Cannot connect", File.ReadAllText(Application.consoleLogPath));
+
+        File.WriteAllText(Served("WARHALLLAUNCHER/106.json"), "not a configuration");
+        scene = Start();
+        RunUntil(() => scene.launcher._feedbackText.text == "Server unreachable");
+    }
+
+    [Fact]
     public void J2_UpdateDownloadsMissingAndChangedFiles_ThenASecondStartShowsPlayAtOnce()
     {
         var scene = Start();
@@ -134,6 +146,17 @@ public class LauncherTests : IDisposable
         RunUntil(() => Shown(scene.launcher._play));
         Assert.Equal(File.ReadAllText(Served("Windows/game/Warhall.exe")), File.ReadAllText(scene.gameRoot + "/Warhall.exe"));
         Assert.True(File.Exists(scene.gameRoot + "/Warhall_Data/level0.txt"));
+
+        // A game file held open by the running game can't be replaced: the download fails and nothing else is lost.
+        File.Delete(scene.gameRoot + "/Warhall_Data/version.json");
+        File.WriteAllText(scene.gameRoot + "/Warhall.exe", "the running build");
+        using (new FileStream(scene.gameRoot + "/Warhall.exe", FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            scene = Start();
+            RunUntil(() => Shown(scene.launcher._retry));
+        }
+        Assert.True(File.Exists(scene.gameRoot + "/Warhall_Data/level0.txt"));
+        Assert.True(File.Exists(Application.dataPath + "/launcher_version.json"));
     }
 
     [Fact]

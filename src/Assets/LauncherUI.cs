@@ -110,13 +110,14 @@ public class LauncherUI : MonoBehaviour
             {
                 uwr.timeout = 30;
                 await uwr.SendWebRequest();
-                if (uwr.downloadHandler.text == "null" || uwr.result == UnityWebRequest.Result.ProtocolError)
+                if (uwr.downloadHandler.text == "null" || uwr.result != UnityWebRequest.Result.Success)
                 {
                     using (UnityWebRequest uwr_default = UnityWebRequest.Get(WARHALL_URL_DEFAULT + ".json"))
                     {
                         await uwr_default.SendWebRequest();
-                        if (uwr_default.downloadHandler.text == "null" || uwr_default.result == UnityWebRequest.Result.ProtocolError)
+                        if (uwr_default.downloadHandler.text == "null" || uwr_default.result != UnityWebRequest.Result.Success)
                         {
+                            _feedbackText.text = "Server unreachable";
                             UnityEngine.Debug.Log("Error While Sending: " + uwr_default.error);
                         }
                         else
@@ -134,10 +135,10 @@ public class LauncherUI : MonoBehaviour
                 }
             }
         }
-        catch (System.Exception)
+        catch (System.Exception ex)
         {
-
-            
+            _feedbackText.text = "Server unreachable";
+            UnityEngine.Debug.LogError(ex);
         }
     }
 
@@ -408,7 +409,7 @@ public class LauncherUI : MonoBehaviour
             }
             else if(Directory.Exists(parentPath))
             {
-                Directory.Delete(parentPath, true);
+                return null;
             }
             uwr = new UnityWebRequest(cachedFireBaseData.DatURL + "/" + OS + cachedFireBaseData.ConditionalPathing + "/" + file, UnityWebRequest.kHttpVerbGET);
             uwr.downloadHandler = new DownloadHandlerFile(originalPath);
