@@ -35,7 +35,7 @@ public class LauncherTests : IDisposable
 
     private string Served(string path) => Path.Combine(_served, path);
 
-    private Scene Start(bool mac = false) => new Scene(Path.Combine(_folder, "player"), mac, "http://127.0.0.1:8106/");
+    private Scene Start(bool mac = false, string databaseURL = "http://127.0.0.1:8106/") => new Scene(Path.Combine(_folder, "player"), mac, databaseURL);
 
     private static void RunUntil(Func<bool> done)
     {
@@ -78,7 +78,7 @@ public class LauncherTests : IDisposable
     [Fact]
     public void StartUp_ShowsServerUnreachable_WhenTheDatabaseIsOffline_OrItsConfigIsUnreadable()
     {
-        var scene = new Scene(Path.Combine(_folder, "player"), false, "http://127.0.0.1:1/");
+        var scene = Start(databaseURL: "http://127.0.0.1:1/");
         RunUntil(() => scene.launcher._feedbackText.text == "Server unreachable");
         Assert.Contains("Error While Sending: Cannot connect", File.ReadAllText(Application.consoleLogPath));
 
