@@ -56,7 +56,7 @@ public class LauncherTests : IDisposable
     private static bool Shown(Component component) => component.gameObject.activeSelf;
 
     [Fact]
-    public void J1_StartUp_FallsBackToDefaultConfig_AndShowsTheLauncherVersion()
+    public void StartUp_FallsBackToDefaultConfig_AndShowsTheLauncherVersion()
     {
         File.Delete(Served("WARHALLLAUNCHER/106.json"));
         var scene = Start();
@@ -88,7 +88,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J2_UpdateDownloadsMissingAndChangedFiles_ThenASecondStartShowsPlayAtOnce()
+    public void UpdateDownloadsMissingAndChangedFiles_ThenASecondStartShowsPlayAtOnce()
     {
         var scene = Start();
         Directory.CreateDirectory(scene.gameRoot + "/Warhall_Data");
@@ -123,7 +123,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J3_AWrongFileShowsRetry_AndRetryAfterTheServerIsMendedShowsPlay()
+    public void AWrongFileShowsRetry_AndRetryAfterTheServerIsMendedShowsPlay()
     {
         var good = File.ReadAllText(Served("Windows/game/Warhall.exe"));
         File.WriteAllText(Served("Windows/game/Warhall.exe"), "a broken upload");
@@ -160,7 +160,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J4_PlayStartsTheInstalledGameAndQuits_OnAMacPlayer()
+    public void PlayStartsTheInstalledGameAndQuits_OnAMacPlayer()
     {
         var scene = Start(mac: true);
         var game = scene.gameRoot + "/Warhall.app/Contents/MacOS/Warhall";
@@ -172,7 +172,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J5_CleanInstallClearsSavedDataAndCache_AndDownloadsEveryFileAgain()
+    public void CleanInstallClearsSavedDataAndCache_AndDownloadsEveryFileAgain()
     {
         var scene = Start();
         RunUntil(() => Shown(scene.launcher._play));
@@ -205,7 +205,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J6_TheAnnouncementImageFitsItsPanel_AndALinkShowsSeeMore()
+    public void TheAnnouncementImageFitsItsPanel_AndALinkShowsSeeMore()
     {
         var launcher = Start().launcher;
         RunUntil(() => launcher._seeMoreButton.activeSelf);
@@ -227,7 +227,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J7_SeeMoreOpensTheLink()
+    public void SeeMoreOpensTheLink()
     {
         var scene = Start();
         RunUntil(() => scene.launcher._seeMoreButton.activeSelf);
@@ -236,7 +236,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J8_TheBugReportUploadsTextPlatformAndLogs_SkippingAMissingGameLog()
+    public void TheBugReportUploadsTextPlatformAndLogs_SkippingAMissingGameLog()
     {
         var scene = Start();
         RunUntil(() => Shown(scene.launcher._play));
@@ -252,7 +252,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J9_SliderValueShownAsPercent()
+    public void SliderValueShownAsPercent()
     {
         PlayerLoop.Reset();
         var slider = new GameObject("Slider").AddComponent<Slider>();
