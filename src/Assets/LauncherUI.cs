@@ -207,8 +207,7 @@ public class LauncherUI : MonoBehaviour
         yield return new WaitForSeconds(0.1f);
         if (_error == false)
         {
-            var progress = request.downloadProgress;
-            _fileProgressBar.value = progress;
+            _fileProgressBar.value = request.downloadProgress;
 
             _coroutine = StartCoroutine(CheckDownloadMsg(file, request));
         }
@@ -264,8 +263,7 @@ public class LauncherUI : MonoBehaviour
                             {
 
 
-                                float prox = (readyFiles / _allFiles);
-                                _totalProgressBar.value = prox;
+                                _totalProgressBar.value = readyFiles / _allFiles;
                                 if (Directory.Exists(path))
                                 {
                                     Directory.Delete(path);
