@@ -240,12 +240,12 @@ public class LauncherUI : MonoBehaviour
                     if ((!string.IsNullOrEmpty(_latestGameData.Version) && !_currentGameData.Version.Equals(_latestGameData.Version)) || cleanInstall)
                     {
                         fsData fsdata = fsJsonParser.Parse(uwr.downloadHandler.text);
-                        List<fsData> myList = fsdata.AsList;
+                        List<fsData> filesAndHashes = fsdata.AsList;
                         float readyFiles = 0;
-                        _allFiles = myList.Count;
+                        _allFiles = filesAndHashes.Count;
                         _downloadUI.SetActive(true);
                         _feedbackText.gameObject.SetActive(false);
-                        for (int i = 0; i < myList.Count; i++)
+                        for (int i = 0; i < filesAndHashes.Count; i++)
                         {
                             _feedbackText.text = "Checked for Updates " + readyFiles + "/" + _allFiles;
                             if (i != 0)
@@ -254,7 +254,7 @@ public class LauncherUI : MonoBehaviour
 
                             }
                             readyFiles = i + 1;
-                            var fileAndHash = myList[i].AsList;
+                            var fileAndHash = filesAndHashes[i].AsList;
                             var file = fileAndHash[1].AsString;
                             var hash = fileAndHash[0].AsString;
                             string path = Application.dataPath + "/../../" + file;
