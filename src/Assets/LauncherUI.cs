@@ -75,7 +75,7 @@ public class LauncherUI : MonoBehaviour
 
     public string _databaseURL = FIREBASE_DB;
 
-    private System.Security.Cryptography.SHA1 _Sha1 = System.Security.Cryptography.SHA1.Create();
+    private SHA1 _Sha1 = SHA1.Create();
     private WarhallData cachedFireBaseData;
     private GameData _latestGameData;
     private GameData _currentGameData;
@@ -152,7 +152,7 @@ public class LauncherUI : MonoBehaviour
             OS = "Windows";
             if (File.Exists(Application.dataPath + "/" + cachedFireBaseData.VersionLauncherFile))
             {
-                StreamReader stream = new System.IO.StreamReader(Application.dataPath + "/" + cachedFireBaseData.VersionLauncherFile);
+                StreamReader stream = new StreamReader(Application.dataPath + "/" + cachedFireBaseData.VersionLauncherFile);
                 string line = stream.ReadToEnd();
                 _currentLauncherData = JsonUtility.FromJson<GameData>(line);
                 stream.Close();
@@ -163,7 +163,7 @@ public class LauncherUI : MonoBehaviour
         {
             if (File.Exists(Application.dataPath + "/../" + cachedFireBaseData.VersionLauncherFile))
             {
-                StreamReader stream = new System.IO.StreamReader(Application.dataPath + "/../" + cachedFireBaseData.VersionLauncherFile);
+                StreamReader stream = new StreamReader(Application.dataPath + "/../" + cachedFireBaseData.VersionLauncherFile);
                 string line = stream.ReadToEnd();
                 _currentLauncherData = JsonUtility.FromJson<GameData>(line);
                 stream.Close();
@@ -186,7 +186,7 @@ public class LauncherUI : MonoBehaviour
         }
         if (File.Exists(Application.dataPath + _warhallPath + cachedFireBaseData.VersionWarhallFile))
         {
-            using (StreamReader stream = new System.IO.StreamReader(Application.dataPath + _warhallPath + cachedFireBaseData.VersionWarhallFile))
+            using (StreamReader stream = new StreamReader(Application.dataPath + _warhallPath + cachedFireBaseData.VersionWarhallFile))
             {
                 string line = stream.ReadToEnd();
                 _currentGameData = JsonUtility.FromJson<GameData>(line);
@@ -316,7 +316,7 @@ public class LauncherUI : MonoBehaviour
 
                                 string arg = "-R 755 \"" + stringPath.Replace("\"", "\\\"") + "\"";
 
-                                System.Diagnostics.Process.Start("chmod", arg);
+                                Process.Start("chmod", arg);
 
                             }
                             uwr.downloadHandler = new DownloadHandlerFile(Application.dataPath + _warhallPath + cachedFireBaseData.VersionWarhallFile);
@@ -454,7 +454,7 @@ public class LauncherUI : MonoBehaviour
         {
             defaultPath = Application.dataPath + pathBar + cachedFireBaseData.Game + ".app/Contents/MacOS/" + cachedFireBaseData.Game;
         }
-        System.Diagnostics.Process.Start(defaultPath);
+        Process.Start(defaultPath);
         Application.Quit();
     }
 
